@@ -1,0 +1,7 @@
+namespace PDS_Emulator_5 {
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+}
