@@ -353,9 +353,6 @@ namespace PDS_Emulator
                 string StrUserName = strParts[1];
                 string StrStudyId = strParts[2];
 
-                // This lookup's result is discarded, but it still increments sequenceNumber and,
-                // for an unknown user, queues a list entry that the next lookup may duplicate.
-                FindUser(StrUserName, StrStudyId);
                 UserDetails ud = FindUser(StrUserName, StrStudyId);
                 ud.WsStatus = WinsockStatus.ReadyForCall;
 
