@@ -234,9 +234,8 @@ namespace PDS_Emulator
                 // two receives is not joined.
                 int charLen = d.GetChars(theSockId.DataBuffer, 0, iRx, chars, 0);
                 System.String szData = new System.String(chars);
-                // No further BeginReceive is issued on this socket here, so each accepted
-                // connection has one message processed per accept cycle.
                 ProcessMessage(theSockId.SocketWorkerUsed, szData);
+                WaitForData(theSockId.SocketWorkerUsed);
             }
             catch (ObjectDisposedException)
             {
