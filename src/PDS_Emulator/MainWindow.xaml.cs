@@ -9,6 +9,7 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Windows.Threading;
 using System.Windows.Data;
+using System.Runtime.CompilerServices;
 
 
 namespace PDS_Emulator
@@ -166,6 +167,7 @@ namespace PDS_Emulator
                 // by calling EndAccept() - which returns the reference
                 // to a new Socket object
                 Socket WorkerSocket = this.socketListener.EndAccept(asyn);
+                this.Dispatcher.BeginInvoke(dpHigh, new InvokeDelegate(this.WaitForConnection));
 
                 // Now start waiting for data to arrive from a client
                 WaitForData(WorkerSocket);
@@ -387,6 +389,7 @@ namespace PDS_Emulator
             // Messages matching no command fall through to here and only refresh the list.
             this.Dispatcher.BeginInvoke(dpNormal, new InvokeDelegate(this.UpdateUsers));
         }
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private UserDetails FindUser(string StrUserName, string StrStudyId)
         {
             foreach (UserDetails ud in udList)
@@ -411,10 +414,9 @@ namespace PDS_Emulator
                 udNew.StrStudyId = StrStudyId;
                 udNew.WsStatus = WinsockStatus.NotInUse;
     
-                // The new entry is returned at once but added to udList later on the GUI thread; a
-                // second lookup for the same user before that runs finds no match and creates a
-                // duplicate.
-                this.Dispatcher.BeginInvoke(dpHigh, new DelegateAddUser(AddToUserList), udNew);
+                // Lookups run on pool threads one at a time, and the new entry is added on the GUI
+                // thread before this one returns, so the next lookup for the same user finds it.
+                this.Dispatcher.Invoke(dpHigh, new DelegateAddUser(AddToUserList), udNew);
                 return udNew;
             }
         }
@@ -456,8 +458,15 @@ namespace PDS_Emulator
             string strReturnWithComma = "Called," + StrTelNo + ",";
             strReturnWithComma += "\0";
             byte[] m_dataBuffer = Encoding.UTF8.GetBytes(strReturnWithComma);
-            // Send is synchronous on the GUI thread and its SocketException is not caught here.
-            ud.SocketWorker.Send(m_dataBuffer, 0, m_dataBuffer.Length, SocketFlags.None);
+            // Send is synchronous on the GUI thread; a dropped connection is reported.
+            try
+            {
+                ud.SocketWorker.Send(m_dataBuffer, 0, m_dataBuffer.Length, SocketFlags.None);
+            }
+            catch (SocketException se)
+            {
+                MessageBox.Show(se.Message);
+            }
             this.Dispatcher.BeginInvoke(dpNormal, new InvokeDelegate(this.UpdateUsers));
         }
     }
