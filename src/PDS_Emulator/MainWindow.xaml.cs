@@ -225,16 +225,15 @@ namespace PDS_Emulator
                     return;
                 }
                 // end receive...
-                int iRx = 0;
                 // EndReceive gives the byte count actually filled; iRx of 0 yields an empty
                 // string, which matches no command in ProcessMessage.
-                iRx = theSockId.SocketWorkerUsed.EndReceive(asyn);
+                int iRx = theSockId.SocketWorkerUsed.EndReceive(asyn);
                 char[] chars = new char[iRx];
 
                 System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
                 // The decoder is created per receive, so a multi-byte UTF-8 character split across
                 // two receives is not joined.
-                int charLen = d.GetChars(theSockId.DataBuffer, 0, iRx, chars, 0);
+                d.GetChars(theSockId.DataBuffer, 0, iRx, chars, 0);
                 System.String szData = new System.String(chars);
                 ProcessMessage(theSockId.SocketWorkerUsed, szData);
                 WaitForData(theSockId.SocketWorkerUsed);
@@ -255,8 +254,7 @@ namespace PDS_Emulator
         {
             if (StatusList.SelectedItems.Count > 0)
             {
-                Object oo = StatusList.SelectedItem;
-                UserDetails ud = (UserDetails)oo;
+                UserDetails ud = (UserDetails)StatusList.SelectedItem;
                 // The button is enabled only for a user in ReadyForCall; the status is read at
                 // selection time, so a later state change leaves the button as it was until
                 // selection changes.
@@ -278,7 +276,7 @@ namespace PDS_Emulator
         {
             // This causes the list of users to update, so that it displays the
             // correct information in the list box
-            ICollectionView view = (ICollectionView)CollectionViewSource.GetDefaultView(StatusList.ItemsSource);
+            ICollectionView view = CollectionViewSource.GetDefaultView(StatusList.ItemsSource);
             view.Refresh();
         }
         public void ProcessMessage(Socket SocketWorker, string strMessage)
@@ -437,13 +435,12 @@ namespace PDS_Emulator
                 return;
             }
             
-            Object oo = StatusList.SelectedItem;
-            if (oo == null)
+            UserDetails ud = (UserDetails)StatusList.SelectedItem;
+            if (ud == null)
             {
                 MessageBox.Show("Select the user first");
                 return;
             }
-            UserDetails ud = (UserDetails)oo;
             // The state is checked again on click because it may have changed since the row was
             // selected.
             if (ud.WsStatus != WinsockStatus.ReadyForCall)
