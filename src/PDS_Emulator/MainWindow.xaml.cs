@@ -216,10 +216,10 @@ namespace PDS_Emulator
             this.Dispatcher.BeginInvoke(dpHigh, new InvokeDelegate(this.WaitForConnection));
             try
             {
-                SocketPacket theSockId = (SocketPacket)asyn.AsyncState;
+                SocketPacket theSocPkt = (SocketPacket)asyn.AsyncState;
                 // Only the first byte is tested; a zero there is taken to mean the peer sent
                 // nothing, so EndReceive is not called and only the list is refreshed.
-                if (theSockId.DataBuffer[0] == 0)
+                if (theSocPkt.DataBuffer[0] == 0)
                 {
                     this.Dispatcher.BeginInvoke(dpNormal, new InvokeDelegate(this.UpdateUsers));
                     return;
@@ -227,16 +227,16 @@ namespace PDS_Emulator
                 // end receive...
                 // EndReceive gives the byte count actually filled; iRx of 0 yields an empty
                 // string, which matches no command in ProcessMessage.
-                int iRx = theSockId.SocketWorkerUsed.EndReceive(asyn);
+                int iRx = theSocPkt.SocketWorkerUsed.EndReceive(asyn);
                 char[] chars = new char[iRx];
 
                 System.Text.Decoder d = System.Text.Encoding.UTF8.GetDecoder();
                 // The decoder is created per receive, so a multi-byte UTF-8 character split across
                 // two receives is not joined.
-                d.GetChars(theSockId.DataBuffer, 0, iRx, chars, 0);
+                d.GetChars(theSocPkt.DataBuffer, 0, iRx, chars, 0);
                 System.String szData = new System.String(chars);
-                ProcessMessage(theSockId.SocketWorkerUsed, szData);
-                WaitForData(theSockId.SocketWorkerUsed);
+                ProcessMessage(theSocPkt.SocketWorkerUsed, szData);
+                WaitForData(theSocPkt.SocketWorkerUsed);
             }
             catch (ObjectDisposedException)
             {
@@ -454,11 +454,11 @@ namespace PDS_Emulator
             // UTF-8 encoded.
             string strReturnWithComma = "Called," + StrTelNo + ",";
             strReturnWithComma += "\0";
-            byte[] m_dataBuffer = Encoding.UTF8.GetBytes(strReturnWithComma);
+            byte[] dataBuffer = Encoding.UTF8.GetBytes(strReturnWithComma);
             // Send is synchronous on the GUI thread; a dropped connection is reported.
             try
             {
-                ud.SocketWorker.Send(m_dataBuffer, 0, m_dataBuffer.Length, SocketFlags.None);
+                ud.SocketWorker.Send(dataBuffer, 0, dataBuffer.Length, SocketFlags.None);
             }
             catch (SocketException se)
             {
